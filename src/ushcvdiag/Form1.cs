@@ -48,6 +48,11 @@ namespace ushcvdiag
 
 		private System.ComponentModel.Container components;
 
+		public Form1()
+		{
+			this.InitializeComponent();
+		}
+
 		private void DisposeComponents()
 		{
 			System.ComponentModel.Container container = this.components;
@@ -365,6 +370,26 @@ namespace ushcvdiag
 			this.ushUpdateStatus();
 			this.Cursor = Cursors.Default;
 			this.textBoxMessage.Text = "Status Box and ControlVault Status Log Updated.";
+		}
+
+		private void ushUpdateStatus()
+		{
+		}
+
+		private void buttonEnable_Click(object sender, EventArgs e)
+		{
+		}
+
+		private void buttonDisable_Click(object sender, EventArgs e)
+		{
+		}
+
+		private void buttonOpen_Click(object sender, EventArgs e)
+		{
+		}
+
+		private void buttonSend_Click(object sender, EventArgs e)
+		{
 		}
 
 		private void buttonCalibrate_Click(object sender, EventArgs e)

@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace ushcvdiag.Tests
+{
+	/// <summary>
+	/// Runs the built ushcvdiag.exe under mono as a user would, each test in its own temp
+	/// folder (log directory, registry), with the stand-ins of stubs/ on PATH and LD_LIBRARY_PATH.
+	/// </summary>
+	public class ProgramTests : IDisposable
+	{
+		private static readonly string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+
+		private readonly string temp = Path.Combine(Path.GetTempPath(), "ushcvdiag-" + Guid.NewGuid().ToString("N"));
+
+		private string output;
+
+		public ProgramTests()
+		{
+			Directory.CreateDirectory(temp);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(temp, true);
+		}
+
+		private Process Start(string args, params string[] env)
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ushcvdiag.exe") + "\" " + args);
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			start.RedirectStandardError = true;
+			start.EnvironmentVariables["TMPDIR"] = temp;
+			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(temp, "registry");
+			start.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+			start.EnvironmentVariables["LD_LIBRARY_PATH"] = stubs;
+			for (int i = 0; i < env.Length; i += 2)
+			{
+				start.EnvironmentVariables[env[i]] = env[i + 1];
+			}
+			return Process.Start(start);
+		}
+
+		private int Finish(Process process)
+		{
+			bool exited = process.WaitForExit(60000);
+			if (!exited)
+			{
+				process.Kill();
+			}
+			Assert.True(exited, "the program did not close by itself");
+			output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+			return process.ExitCode;
+		}
+
+		private int Run(string args, params string[] env)
+		{
+			return Finish(Start(args, env));
+		}
+
+		[Fact]
+		public void CommandLineRunClosesByItself()
+		{
+			Assert.True(0 == Run("-STATUS"), output);
+		}
+
+		[Fact]
+		public void BadOptionsExitOneWithUsage()
+		{
+			Assert.Equal(1, Run("/status /bogus"));
+			Assert.Contains("usage:", output);
+			Assert.Equal(1, Run("/email:"));
+			Assert.False(Directory.Exists(Path.Combine(temp, "CVLogs")));
+		}
+	}
+}
