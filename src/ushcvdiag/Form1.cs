@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows.Forms;
 
 namespace ushcvdiag
@@ -45,6 +46,8 @@ namespace ushcvdiag
 		private TextBox textBoxMessage;
 
 		private static string logFileName = "CVStatus.log";
+
+		private static string logDir = Path.Combine(Path.GetTempPath(), "CVLogs");
 
 		private System.ComponentModel.Container components;
 
@@ -372,8 +375,44 @@ namespace ushcvdiag
 			this.textBoxMessage.Text = "Status Box and ControlVault Status Log Updated.";
 		}
 
+		/// <summary>
+		/// Shows the device's status and the first line of its version, then appends the date and
+		/// time, the status and the version block to the status log in the log directory.
+		/// </summary>
 		private void ushUpdateStatus()
 		{
+			string status;
+			string verStr = "";
+			uint handle = Module1.pd();
+			if (handle == 0u)
+			{
+				status = "Not Found";
+			}
+			else
+			{
+				StringBuilder buffer = new StringBuilder(1024);
+				uint num = Module1.cv_get_version(handle, buffer, (uint)buffer.Capacity);
+				if (num != 0u)
+				{
+					status = string.Concat("Error ", num);
+				}
+				else
+				{
+					status = "Ready";
+					verStr = buffer.ToString();
+				}
+				Module1.cv_close(handle);
+			}
+			this.textBoxStatus.Text = status;
+			int num1 = verStr.IndexOf('\n');
+			this.textBoxVersion.Text = (verStr.Length == 0 ? "Unknown" : (num1 < 0 ? verStr : verStr.Substring(0, num1)));
+			Directory.CreateDirectory(logDir);
+			using (StreamWriter sw = File.AppendText(Path.Combine(logDir, logFileName)))
+			{
+				sw.WriteLine(DateTime.Now.ToString());
+				sw.WriteLine(string.Concat(this.labelStatus.Text, " ", status));
+				this.ushWriteVersion(sw, verStr);
+			}
 		}
 
 		private void buttonEnable_Click(object sender, EventArgs e)

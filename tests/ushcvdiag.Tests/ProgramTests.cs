@@ -75,5 +75,27 @@ namespace ushcvdiag.Tests
 			Assert.Equal(1, Run("/email:"));
 			Assert.False(Directory.Exists(Path.Combine(temp, "CVLogs")));
 		}
+
+		[Fact]
+		public void StatusAppendsVersionBlocks()
+		{
+			Assert.Equal(0, Run("/status", "CV_STUB_VERSION", "A\\nB"));
+			Run("/status", "CV_STUB_VERSION", "C\\n");
+			Run("/status", "CV_STUB_VERSION", "");
+			Run("/status", "CV_STUB_ABSENT", "1");
+			string log = File.ReadAllText(Path.Combine(temp, "CVLogs", "CVStatus.log"));
+			Assert.Contains("ControlVault Status: Ready\nControlVault Version String:\n   A\n   B\n\n", log);
+			Assert.Contains("Version String:\n   C\n\n", log);
+			Assert.Contains("ControlVault Status: Ready\nControlVault Version String:\n\n", log);
+			Assert.EndsWith("ControlVault Status: Not Found\nControlVault Version String:\n\n", log);
+		}
+
+		[Fact]
+		public void CalibrateExitCodes()
+		{
+			Assert.Equal(0, Run("/calibrate"));
+			Assert.Equal(29, Run("/calibrate", "CV_STUB_ABSENT", "1"));
+			Assert.Equal(29, Run("/calibrate", "CV_STUB_CALIBRATE", "5"));
+		}
 	}
 }
