@@ -1,11 +1,13 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace ushcvdiag
 {
@@ -49,11 +51,28 @@ namespace ushcvdiag
 
 		private static string logDir = Path.Combine(Path.GetTempPath(), "CVLogs");
 
+		private static string regKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ushcvdiag";
+
 		private System.ComponentModel.Container components;
 
 		public Form1()
 		{
 			this.InitializeComponent();
+			this.textBoxLogDir.Text = logDir;
+			this.ushUpdateButtons();
+		}
+
+		/// <summary>
+		/// Enable Log only while logging is off, Disable Log only while it is on, Open only while
+		/// the log directory exists, Send only while it holds a file.
+		/// </summary>
+		private void ushUpdateButtons()
+		{
+			bool logging = 1.Equals(Registry.GetValue(regKey, "Logging", 0));
+			this.buttonEnable.Enabled = !logging;
+			this.buttonDisable.Enabled = logging;
+			this.buttonOpen.Enabled = Directory.Exists(logDir);
+			this.buttonSend.Enabled = this.buttonOpen.Enabled && Directory.GetFiles(logDir).Length > 0;
 		}
 
 		private void DisposeComponents()
@@ -413,18 +432,27 @@ namespace ushcvdiag
 				sw.WriteLine(string.Concat(this.labelStatus.Text, " ", status));
 				this.ushWriteVersion(sw, verStr);
 			}
+			this.ushUpdateButtons();
 		}
 
 		private void buttonEnable_Click(object sender, EventArgs e)
 		{
+			Registry.SetValue(regKey, "Logging", 1, RegistryValueKind.DWord);
+			Directory.CreateDirectory(logDir);
+			this.ushUpdateButtons();
+			this.textBoxMessage.Text = "ControlVault Logging Enabled.";
 		}
 
 		private void buttonDisable_Click(object sender, EventArgs e)
 		{
+			Registry.SetValue(regKey, "Logging", 0, RegistryValueKind.DWord);
+			this.ushUpdateButtons();
+			this.textBoxMessage.Text = "ControlVault Logging Disabled.";
 		}
 
 		private void buttonOpen_Click(object sender, EventArgs e)
 		{
+			Process.Start("explorer.exe", logDir);
 		}
 
 		private void buttonSend_Click(object sender, EventArgs e)

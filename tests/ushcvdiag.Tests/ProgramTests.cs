@@ -56,6 +56,12 @@ namespace ushcvdiag.Tests
 			return process.ExitCode;
 		}
 
+		private static void Click(string name)
+		{
+			Process xdotool = Process.Start("xdotool", "search --sync --name \"^" + name + "$\" mousemove --window %1 10 10 click 1");
+			Assert.True(xdotool.WaitForExit(30000), "no button " + name);
+		}
+
 		private int Run(string args, params string[] env)
 		{
 			return Finish(Start(args, env));
@@ -96,6 +102,29 @@ namespace ushcvdiag.Tests
 			Assert.Equal(0, Run("/calibrate"));
 			Assert.Equal(29, Run("/calibrate", "CV_STUB_ABSENT", "1"));
 			Assert.Equal(29, Run("/calibrate", "CV_STUB_CALIBRATE", "5"));
+		}
+
+		[Fact]
+		public void LoggingSwitchesOnlyFromTheOtherState()
+		{
+			Assert.Equal(31, Run("/disablelog"));
+			Assert.Equal(0, Run("/enablelog"));
+			Assert.True(Directory.Exists(Path.Combine(temp, "CVLogs")));
+			Assert.Equal(31, Run("/enablelog"));
+			Assert.Equal(0, Run("/disablelog"));
+			Assert.Equal(31, Run("-DisableLog"));
+		}
+
+		[Fact]
+		public void OpenShowsLogDirectoryInFileBrowser()
+		{
+			Run("/status");
+			Process program = Start("");
+			Click("Open");
+			Click("Exit");
+			Assert.Equal(0, Finish(program));
+			Assert.Contains(Path.Combine(temp, "CVLogs") + "\n", output);
+			Assert.Contains("CVStatus.log", output);
 		}
 	}
 }
