@@ -455,8 +455,67 @@ namespace ushcvdiag
 			Process.Start("explorer.exe", logDir);
 		}
 
+		/// <summary>
+		/// Mails every file of the log directory through Simple MAPI: from the command line to the
+		/// given address with no dialog, from the window through the mail client's compose dialog.
+		/// </summary>
 		private void buttonSend_Click(object sender, EventArgs e)
 		{
+			this.Cursor = Cursors.WaitCursor;
+			this.textBoxMessage.Text = "Sending ControlVault Logs.";
+			string[] files = Directory.GetFiles(logDir);
+			Module1.MapiMessage message = new Module1.MapiMessage();
+			message.lpszSubject = "CV Diag Logs";
+			message.lpszNoteText = string.Concat("ControlVault logs from ", logDir, ".");
+			int size = Marshal.SizeOf(typeof(Module1.MapiFileDesc));
+			message.nFileCount = (uint)files.Length;
+			message.lpFiles = Marshal.AllocHGlobal(size * files.Length);
+			for (int i = 0; i < files.Length; i++)
+			{
+				Module1.MapiFileDesc file = new Module1.MapiFileDesc();
+				// Position -1 attaches the file without placing it in the note.
+				file.nPosition = uint.MaxValue;
+				file.lpszPathName = files[i];
+				file.lpszFileName = Path.GetFileName(files[i]);
+				Marshal.StructureToPtr(file, message.lpFiles + i * size, false);
+			}
+			if (Module1.gcvdEmailAddr != null)
+			{
+				Module1.MapiRecipDesc recip = new Module1.MapiRecipDesc();
+				// MAPI_TO
+				recip.ulRecipClass = 1u;
+				recip.lpszName = Module1.gcvdEmailAddr;
+				recip.lpszAddress = string.Concat("SMTP:", Module1.gcvdEmailAddr);
+				message.nRecipCount = 1u;
+				message.lpRecips = Marshal.AllocHGlobal(Marshal.SizeOf(recip));
+				Marshal.StructureToPtr(recip, message.lpRecips, false);
+			}
+			// The window lets the mail client log on and compose (MAPI_LOGON_UI | MAPI_DIALOG).
+			uint num = Module1.MAPISendMail(IntPtr.Zero, IntPtr.Zero, message, (Module1.gcvdCommandLine ? 0u : 9u), 0u);
+			for (int i = 0; i < files.Length; i++)
+			{
+				Marshal.DestroyStructure(message.lpFiles + i * size, typeof(Module1.MapiFileDesc));
+			}
+			Marshal.FreeHGlobal(message.lpFiles);
+			if (message.lpRecips != IntPtr.Zero)
+			{
+				Marshal.DestroyStructure(message.lpRecips, typeof(Module1.MapiRecipDesc));
+				Marshal.FreeHGlobal(message.lpRecips);
+			}
+			if (num != 0u)
+			{
+				if (!Module1.gcvdCommandLine)
+				{
+					MessageBox.Show("Error occurred while sending the logs.", "CV Diag");
+				}
+				this.textBoxMessage.Text = "Error occurred while sending the logs.";
+				Environment.ExitCode = 30;
+			}
+			else
+			{
+				this.textBoxMessage.Text = "ControlVault Logs Sent.";
+			}
+			this.Cursor = Cursors.Default;
 		}
 
 		private void buttonCalibrate_Click(object sender, EventArgs e)

@@ -36,6 +36,51 @@ internal class Module1
 	public static extern uint cv_get_version(uint handle, StringBuilder buffer, uint size);
 
 	/// <summary>
+	/// Simple MAPI, from the mail client. Returns 0 when the message was handed over.
+	/// </summary>
+	[DllImport("mapi32", CharSet = CharSet.Ansi)]
+	public static extern uint MAPISendMail(IntPtr session, IntPtr uiParam, MapiMessage message, uint flags, uint reserved);
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+	public class MapiMessage
+	{
+		public uint ulReserved;
+		public string lpszSubject;
+		public string lpszNoteText;
+		public string lpszMessageType;
+		public string lpszDateReceived;
+		public string lpszConversationID;
+		public uint flFlags;
+		public IntPtr lpOriginator;
+		public uint nRecipCount;
+		public IntPtr lpRecips;
+		public uint nFileCount;
+		public IntPtr lpFiles;
+	}
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+	public struct MapiRecipDesc
+	{
+		public uint ulReserved;
+		public uint ulRecipClass;
+		public string lpszName;
+		public string lpszAddress;
+		public uint ulEIDSize;
+		public IntPtr lpEntryID;
+	}
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+	public struct MapiFileDesc
+	{
+		public uint ulReserved;
+		public uint flFlags;
+		public uint nPosition;
+		public string lpszPathName;
+		public string lpszFileName;
+		public IntPtr lpFileType;
+	}
+
+	/// <summary>
 	/// Opens a device session and returns its handle, or 0 when the open fails.
 	/// </summary>
 	public static uint pd()

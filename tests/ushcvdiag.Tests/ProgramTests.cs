@@ -1,13 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ushcvdiag.Tests
 {
 	/// <summary>
 	/// Runs the built ushcvdiag.exe under mono as a user would, each test in its own temp
-	/// folder (log directory, registry), with the stand-ins of stubs/ on PATH and LD_LIBRARY_PATH.
+	/// folder (log directory, registry, mail outbox), with the stand-ins of stubs/ on PATH and LD_LIBRARY_PATH.
 	/// </summary>
 	public class ProgramTests : IDisposable
 	{
@@ -19,7 +20,7 @@ namespace ushcvdiag.Tests
 
 		public ProgramTests()
 		{
-			Directory.CreateDirectory(temp);
+			Directory.CreateDirectory(Path.Combine(temp, "outbox"));
 		}
 
 		public void Dispose()
@@ -35,6 +36,7 @@ namespace ushcvdiag.Tests
 			start.RedirectStandardError = true;
 			start.EnvironmentVariables["TMPDIR"] = temp;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(temp, "registry");
+			start.EnvironmentVariables["MAPI_OUTBOX"] = Path.Combine(temp, "outbox");
 			start.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
 			start.EnvironmentVariables["LD_LIBRARY_PATH"] = stubs;
 			for (int i = 0; i < env.Length; i += 2)
@@ -60,6 +62,15 @@ namespace ushcvdiag.Tests
 		{
 			Process xdotool = Process.Start("xdotool", "search --sync --name \"^" + name + "$\" mousemove --window %1 10 10 click 1");
 			Assert.True(xdotool.WaitForExit(30000), "no button " + name);
+		}
+
+		private void ClickInWindowAfterStatus(string name)
+		{
+			Run("/status");
+			Process program = Start("");
+			Click(name);
+			Click("Exit");
+			Assert.Equal(0, Finish(program));
 		}
 
 		private int Run(string args, params string[] env)
@@ -118,13 +129,34 @@ namespace ushcvdiag.Tests
 		[Fact]
 		public void OpenShowsLogDirectoryInFileBrowser()
 		{
-			Run("/status");
-			Process program = Start("");
-			Click("Open");
-			Click("Exit");
-			Assert.Equal(0, Finish(program));
+			ClickInWindowAfterStatus("Open");
 			Assert.Contains(Path.Combine(temp, "CVLogs") + "\n", output);
 			Assert.Contains("CVStatus.log", output);
+		}
+
+		[Fact]
+		public void EmailMailsLogFilesToAddress()
+		{
+			Assert.Equal(0, Run("/status /email:a@example.org"));
+			string message = File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "outbox")).Single());
+			Assert.StartsWith("To: SMTP:a@example.org\nSubject: CV Diag Logs\n", message);
+			Assert.Contains("Attachment: " + Path.Combine(temp, "CVLogs", "CVStatus.log"), message);
+		}
+
+		[Fact]
+		public void EmailFailsWithEmptyLogDirectoryOrFailedSend()
+		{
+			Assert.Equal(31, Run("/enablelog /email:a@example.org"));
+			Assert.Equal(30, Run("/status /email:a@example.org", "MAPI_OUTBOX", Path.Combine(temp, "missing")));
+			Assert.Empty(Directory.GetFiles(Path.Combine(temp, "outbox")));
+		}
+
+		[Fact]
+		public void SendFromWindowUsesComposeDialog()
+		{
+			ClickInWindowAfterStatus("Send");
+			string message = File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "outbox")).Single());
+			Assert.StartsWith("To: (compose dialog)\nSubject: CV Diag Logs\n", message);
 		}
 	}
 }
