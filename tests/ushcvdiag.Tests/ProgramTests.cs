@@ -16,11 +16,17 @@ namespace ushcvdiag.Tests
 
 		private readonly string temp = Path.Combine(Path.GetTempPath(), "ushcvdiag-" + Guid.NewGuid().ToString("N"));
 
+		private readonly string logDir;
+
+		private readonly string outbox;
+
 		private string output;
 
 		public ProgramTests()
 		{
-			Directory.CreateDirectory(Path.Combine(temp, "outbox"));
+			logDir = Path.Combine(temp, "CVLogs");
+			outbox = Path.Combine(temp, "outbox");
+			Directory.CreateDirectory(outbox);
 		}
 
 		public void Dispose()
@@ -36,7 +42,7 @@ namespace ushcvdiag.Tests
 			start.RedirectStandardError = true;
 			start.EnvironmentVariables["TMPDIR"] = temp;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(temp, "registry");
-			start.EnvironmentVariables["MAPI_OUTBOX"] = Path.Combine(temp, "outbox");
+			start.EnvironmentVariables["MAPI_OUTBOX"] = outbox;
 			start.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
 			start.EnvironmentVariables["LD_LIBRARY_PATH"] = stubs;
 			for (int i = 0; i < env.Length; i += 2)
@@ -73,6 +79,11 @@ namespace ushcvdiag.Tests
 			Assert.Equal(0, Finish(program));
 		}
 
+		private string OutboxMessage()
+		{
+			return File.ReadAllText(Directory.GetFiles(outbox).Single());
+		}
+
 		private int Run(string args, params string[] env)
 		{
 			return Finish(Start(args, env));
@@ -90,7 +101,7 @@ namespace ushcvdiag.Tests
 			Assert.Equal(1, Run("/status /bogus"));
 			Assert.Contains("usage:", output);
 			Assert.Equal(1, Run("/email:"));
-			Assert.False(Directory.Exists(Path.Combine(temp, "CVLogs")));
+			Assert.False(Directory.Exists(logDir));
 		}
 
 		[Fact]
@@ -100,7 +111,7 @@ namespace ushcvdiag.Tests
 			Run("/status", "CV_STUB_VERSION", "C\\n");
 			Run("/status", "CV_STUB_VERSION", "");
 			Run("/status", "CV_STUB_ABSENT", "1");
-			string log = File.ReadAllText(Path.Combine(temp, "CVLogs", "CVStatus.log"));
+			string log = File.ReadAllText(Path.Combine(logDir, "CVStatus.log"));
 			Assert.Contains("ControlVault Status: Ready\nControlVault Version String:\n   A\n   B\n\n", log);
 			Assert.Contains("Version String:\n   C\n\n", log);
 			Assert.Contains("ControlVault Status: Ready\nControlVault Version String:\n\n", log);
@@ -120,7 +131,7 @@ namespace ushcvdiag.Tests
 		{
 			Assert.Equal(31, Run("/disablelog"));
 			Assert.Equal(0, Run("/enablelog"));
-			Assert.True(Directory.Exists(Path.Combine(temp, "CVLogs")));
+			Assert.True(Directory.Exists(logDir));
 			Assert.Equal(31, Run("/enablelog"));
 			Assert.Equal(0, Run("/disablelog"));
 			Assert.Equal(31, Run("-DisableLog"));
@@ -130,7 +141,7 @@ namespace ushcvdiag.Tests
 		public void OpenShowsLogDirectoryInFileBrowser()
 		{
 			ClickInWindowAfterStatus("Open");
-			Assert.Contains(Path.Combine(temp, "CVLogs") + "\n", output);
+			Assert.Contains(logDir + "\n", output);
 			Assert.Contains("CVStatus.log", output);
 		}
 
@@ -138,9 +149,9 @@ namespace ushcvdiag.Tests
 		public void EmailMailsLogFilesToAddress()
 		{
 			Assert.Equal(0, Run("/status /email:a@example.org"));
-			string message = File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "outbox")).Single());
+			string message = OutboxMessage();
 			Assert.StartsWith("To: SMTP:a@example.org\nSubject: CV Diag Logs\n", message);
-			Assert.Contains("Attachment: " + Path.Combine(temp, "CVLogs", "CVStatus.log"), message);
+			Assert.Contains("Attachment: " + Path.Combine(logDir, "CVStatus.log"), message);
 		}
 
 		[Fact]
@@ -148,14 +159,14 @@ namespace ushcvdiag.Tests
 		{
 			Assert.Equal(31, Run("/enablelog /email:a@example.org"));
 			Assert.Equal(30, Run("/status /email:a@example.org", "MAPI_OUTBOX", Path.Combine(temp, "missing")));
-			Assert.Empty(Directory.GetFiles(Path.Combine(temp, "outbox")));
+			Assert.Empty(Directory.GetFiles(outbox));
 		}
 
 		[Fact]
 		public void SendFromWindowUsesComposeDialog()
 		{
 			ClickInWindowAfterStatus("Send");
-			string message = File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "outbox")).Single());
+			string message = OutboxMessage();
 			Assert.StartsWith("To: (compose dialog)\nSubject: CV Diag Logs\n", message);
 		}
 	}
