@@ -16,7 +16,7 @@ namespace std
 		[SpecialName]
 		public unsafe static void CopyFrom(PointerCopyA* destination, PointerCopyA* source)
 		{
-			Module1.qy(destination, source);
+			Module1.ushCopyNativeValue(destination, source);
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace std
 		[SpecialName]
 		public unsafe static void CopyFrom(PointerCopyB* destination, PointerCopyB* source)
 		{
-			Module1.qx(destination, source);
+			Module1.ushCopyNativeValue(destination, source);
 		}
 	}
 }

@@ -402,7 +402,7 @@ namespace ushcvdiag
 		{
 			string status;
 			string verStr = "";
-			uint handle = Module1.pd();
+			uint handle = Module1.ushOpenDevice();
 			if (handle == 0u)
 			{
 				status = "Not Found";
@@ -544,7 +544,7 @@ namespace ushcvdiag
 				}
 				// Exit codes: 2 cancelled, 29 open or calibration failed, 0 success. A zero handle
 				// means the open failed, so there is nothing to close.
-				uint handle = Module1.pd();
+				uint handle = Module1.ushOpenDevice();
 				if (handle == 0u)
 				{
 					if (!Module1.gcvdCommandLine)

@@ -83,7 +83,7 @@ internal class Module1
 	/// <summary>
 	/// Opens a device session and returns its handle, or 0 when the open fails.
 	/// </summary>
-	public static uint pd()
+	public static uint ushOpenDevice()
 	{
 		uint handle;
 		if (cv_open(out handle) != 0u)
@@ -93,12 +93,12 @@ internal class Module1
 		return handle;
 	}
 
-	public unsafe static void qx(PointerCopyB* destination, PointerCopyB* source)
+	public unsafe static void ushCopyNativeValue(PointerCopyB* destination, PointerCopyB* source)
 	{
 		Buffer.MemoryCopy(source, destination, sizeof(PointerCopyB), sizeof(PointerCopyB));
 	}
 
-	public unsafe static void qy(PointerCopyA* destination, PointerCopyA* source)
+	public unsafe static void ushCopyNativeValue(PointerCopyA* destination, PointerCopyA* source)
 	{
 		Buffer.MemoryCopy(source, destination, sizeof(PointerCopyA), sizeof(PointerCopyA));
 	}
