@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
@@ -77,10 +76,9 @@ namespace ushcvdiag
 
 		private void DisposeComponents()
 		{
-			System.ComponentModel.Container container = this.components;
-			if (container != null)
+			if (this.components != null)
 			{
-				((IDisposable)container).Dispose();
+				this.components.Dispose();
 			}
 		}
 
@@ -88,7 +86,7 @@ namespace ushcvdiag
 		/// base.Dispose runs in finally so the form is released even if disposing components
 		/// throws.
 		/// </summary>
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
@@ -114,23 +112,21 @@ namespace ushcvdiag
 		/// </summary>
 		private void ushWriteVersion(StreamWriter sw, string verStr)
 		{
-			int num = 0;
+			int start = 0;
 			sw.WriteLine("ControlVault Version String:");
 			if (0 < verStr.Length)
 			{
 				do
 				{
-					int num1 = verStr.IndexOf('\n', num);
-					if (num1 < 0)
+					int end = verStr.IndexOf('\n', start);
+					if (end < 0)
 					{
-						num1 = verStr.Length;
+						end = verStr.Length;
 					}
-					string str = verStr.Substring(num, num1 - num);
-					object[] objArray = new object[] { "   ", str };
-					sw.WriteLine(string.Concat(objArray));
-					num = num1 + 1;
+					sw.WriteLine(string.Concat("   ", verStr.Substring(start, end - start)));
+					start = end + 1;
 				}
-				while (num < verStr.Length);
+				while (start < verStr.Length);
 			}
 			sw.WriteLine();
 		}
@@ -410,10 +406,10 @@ namespace ushcvdiag
 			else
 			{
 				StringBuilder buffer = new StringBuilder(1024);
-				uint num = Module1.cv_get_version(handle, buffer, (uint)buffer.Capacity);
-				if (num != 0u)
+				uint result = Module1.cv_get_version(handle, buffer, (uint)buffer.Capacity);
+				if (result != 0u)
 				{
-					status = string.Concat("Error ", num);
+					status = string.Concat("Error ", result);
 				}
 				else
 				{
@@ -423,8 +419,8 @@ namespace ushcvdiag
 				Module1.cv_close(handle);
 			}
 			this.textBoxStatus.Text = status;
-			int num1 = verStr.IndexOf('\n');
-			this.textBoxVersion.Text = (verStr.Length == 0 ? "Unknown" : (num1 < 0 ? verStr : verStr.Substring(0, num1)));
+			int lineEnd = verStr.IndexOf('\n');
+			this.textBoxVersion.Text = (verStr.Length == 0 ? "Unknown" : (lineEnd < 0 ? verStr : verStr.Substring(0, lineEnd)));
 			Directory.CreateDirectory(logDir);
 			using (StreamWriter sw = File.AppendText(Path.Combine(logDir, logFileName)))
 			{
@@ -491,7 +487,7 @@ namespace ushcvdiag
 				Marshal.StructureToPtr(recip, message.lpRecips, false);
 			}
 			// The window lets the mail client log on and compose (MAPI_LOGON_UI | MAPI_DIALOG).
-			uint num = Module1.MAPISendMail(IntPtr.Zero, IntPtr.Zero, message, (Module1.gcvdCommandLine ? 0u : 9u), 0u);
+			uint result = Module1.MAPISendMail(IntPtr.Zero, IntPtr.Zero, message, (Module1.gcvdCommandLine ? 0u : 9u), 0u);
 			for (int i = 0; i < files.Length; i++)
 			{
 				Marshal.DestroyStructure(message.lpFiles + i * size, typeof(Module1.MapiFileDesc));
@@ -502,7 +498,7 @@ namespace ushcvdiag
 				Marshal.DestroyStructure(message.lpRecips, typeof(Module1.MapiRecipDesc));
 				Marshal.FreeHGlobal(message.lpRecips);
 			}
-			if (num != 0u)
+			if (result != 0u)
 			{
 				if (!Module1.gcvdCommandLine)
 				{
@@ -527,8 +523,8 @@ namespace ushcvdiag
 			bool proceed = Module1.gcvdCommandLine;
 			if (!proceed)
 			{
-				string str = "This operation will calibrate the Upek Fingerprint Sensor.\r\n\r\nCalibration only needs to be done once and is normally done in the Torritix factory.\r\n\r\nDo you wish to continue?\r\n";
-				proceed = MessageBox.Show(str, "CV Diag", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK;
+				string question = "This operation will calibrate the Upek Fingerprint Sensor.\r\n\r\nCalibration only needs to be done once and is normally done in the Torritix factory.\r\n\r\nDo you wish to continue?\r\n";
+				proceed = MessageBox.Show(question, "CV Diag", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK;
 			}
 			if (!proceed)
 			{
@@ -556,11 +552,11 @@ namespace ushcvdiag
 				}
 				else
 				{
-					uint num = Module1.cv_fingerprint_calibrate(handle);
+					uint result = Module1.cv_fingerprint_calibrate(handle);
 					// Stored before the check so the raw failure code stays available after
 					// closing.
-					Module1.gUshReturnCode = num;
-					if (num != 0u)
+					Module1.gUshReturnCode = result;
+					if (result != 0u)
 					{
 						Module1.cv_close(handle);
 						if (!Module1.gcvdCommandLine)
