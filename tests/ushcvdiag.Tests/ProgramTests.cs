@@ -66,7 +66,7 @@ namespace ushcvdiag.Tests
 
 		private static void Click(string name)
 		{
-			Process xdotool = Process.Start("xdotool", "search --sync --name \"^" + name + "$\" mousemove --window %1 10 10 click 1");
+			Process xdotool = Process.Start("xdotool", "search --sync --onlyvisible --name \"^" + name + "$\" mousemove --window %1 10 10 click 1");
 			Assert.True(xdotool.WaitForExit(30000), "no button " + name);
 		}
 
